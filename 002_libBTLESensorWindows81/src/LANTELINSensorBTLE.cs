@@ -6,7 +6,6 @@ using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
 using Windows.Foundation;
 using Windows.Storage.Streams;
-using libBTLESensorWin;
 
 namespace libBTLESensor.Windows81
 {
@@ -31,7 +30,7 @@ namespace libBTLESensor.Windows81
             LogD("opening sensor (V8.1)");
 			Task.Run(() => DiscoverDataService()).Wait();
             bool ret = this.mCoordiService != null;
-            SetState(ret ? STATE_CONNECTING : STATE_ERROR_SERVICE_NOT_FOUND);
+            SetState(ret ? SENSOR_STATE_FOUND : SENSOR_STATE_NOT_FOUND);
 
             if (ret) {
                 Task.Run(() => OpenSensorAsync());
@@ -110,7 +109,7 @@ namespace libBTLESensor.Windows81
                         throw new System.Exception("NOT_FOUND: " + status);
                     }
 
-                    SetState(STATE_CONNECTED);
+                    SetState(SENSOR_STATE_CONNECTED);
 
 					if (coordiNotifySet == false) {
 						LogD("notify on LANTELIN_DATA_CHAR");
@@ -131,9 +130,9 @@ namespace libBTLESensor.Windows81
                 } catch (Exception excp) {
                     LogE(excp.Message);
                     if (excp.Message.StartsWith("NOT_FOUND")) {
-                        SetState(STATE_ERROR_SERVICE_NOT_FOUND);
+                        SetState(SENSOR_STATE_NOT_FOUND);
                     } else {
-                        SetState(STATE_ERROR, "the device is not ready!");
+                        SetState(SENSOR_STATE_ERROR, "the device is not ready!");
                     }
                 }
 
@@ -141,7 +140,7 @@ namespace libBTLESensor.Windows81
                 if ((isOpenSuccess == false) && (this.mCloseRequested == false)) {
 					await Task.Delay(5000);
 
-					SetState(STATE_CONNECTING);
+					SetState(SENSOR_STATE_FOUND);
                 }
             }
 
