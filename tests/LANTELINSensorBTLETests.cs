@@ -91,6 +91,7 @@ namespace libBTLESensor.Tests
 
         [Theory]
         [InlineData("LANTELIN Sensor", "info 0 1 1")]
+        [InlineData("LANTELIN S3b", "info 3 11 2")]
         public void OpenConnectsToASensorByItsName(string name, string deviceInfo)
         {
             PutInRange(name);
@@ -103,6 +104,8 @@ namespace libBTLESensor.Tests
 
         [Theory]
         [InlineData("Other Sensor", true)]
+        [InlineData("LANTELIN S:1", true)]
+        [InlineData("LANTELIN S123", true)]
         [InlineData("LANTELIN Sensor", false)]
         public void OpenFailsWithoutASensorToConnect(string name, bool shouldConnect)
         {

@@ -191,10 +191,10 @@ namespace libBTLESensor
                 vendorId = 0;  // default vendor 0
                 deviceId = 1;  // default device 1
             }
-            else if (deviceName.StartsWith("LANTELIN S") && (deviceName.Length == 7))
+            else if (deviceName.StartsWith("LANTELIN S") && (deviceName.Length == 12))
             {
-                vendorId = CharToId(deviceName, 5);
-                deviceId = CharToId(deviceName, 6);
+                vendorId = CharToId(deviceName, 10);
+                deviceId = CharToId(deviceName, 11);
                 version = 2;
             }
 
