@@ -24,18 +24,18 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public sealed class GattDeviceService : IDisposable
     {
+        private readonly List<GattCharacteristic> mCharacteristics;
+
         internal GattDeviceService(SimulatedSensor sensor, Guid uuid, IEnumerable<Guid> characteristics)
         {
             Sensor = sensor;
             Uuid = uuid;
-            Characteristics = characteristics.Select(c => new GattCharacteristic(this, c)).ToList();
+            mCharacteristics = characteristics.Select(c => new GattCharacteristic(this, c)).ToList();
         }
 
         internal SimulatedSensor Sensor { get; }
 
         internal Guid Uuid { get; }
-
-        internal List<GattCharacteristic> Characteristics { get; }
 
         public static string GetDeviceSelectorFromUuid(Guid serviceUuid)
         {
@@ -52,7 +52,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         public IReadOnlyList<GattCharacteristic> GetCharacteristics(Guid characteristicUuid)
         {
-            return Characteristics.Where(c => c.Uuid == characteristicUuid).ToList();
+            return mCharacteristics.Where(c => c.Uuid == characteristicUuid).ToList();
         }
 
         public void Dispose()

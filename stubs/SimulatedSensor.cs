@@ -31,7 +31,7 @@ namespace Windows.Devices.Bluetooth
 
         public string Name { get; }
 
-        public bool InRange
+        internal bool InRange
         {
             get { lock (sInRange) { return sInRange.Contains(this); } }
         }
