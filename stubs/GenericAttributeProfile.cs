@@ -92,8 +92,8 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         /// </summary>
         public Task<GattReadResult> ReadValueAsync()
         {
-            byte[] value = mService.Sensor.InRange ? mService.Sensor.Read(mService.Uuid, Uuid) : null;
-            return Task.FromResult(new GattReadResult(value == null ? null : new ByteBuffer(value)));
+            IBuffer value = mService.Sensor.InRange ? new ByteBuffer(mService.Sensor.Read(mService.Uuid, Uuid)) : null;
+            return Task.FromResult(new GattReadResult(value));
         }
 
         internal void RaiseValueChanged(byte[] value)

@@ -81,9 +81,9 @@ namespace libBTLESensor.Tests
             Assert.Equal(expected, mSensor.Open());
         }
 
-        private SimulatedSensor Connect(Guid? dataChar = null)
+        private SimulatedSensor Connect(string name = "LANTELIN Sensor", Guid? dataChar = null)
         {
-            var sensor = PutInRange("LANTELIN Sensor", dataChar: dataChar);
+            var sensor = PutInRange(name, dataChar: dataChar);
             Open(true);
             mDelegate.WaitFor("battery 80");
             return sensor;
@@ -94,9 +94,7 @@ namespace libBTLESensor.Tests
         [InlineData("LANTELIN S3b", "info 3 11 2")]
         public void OpenConnectsToASensorByItsName(string name, string deviceInfo)
         {
-            PutInRange(name);
-            Open(true);
-            mDelegate.WaitFor("battery 80");
+            Connect(name);
             Assert.Equal(deviceInfo, mDelegate.Starting("info ")[0]);
             Assert.Equal(new[] { "state 4 ", "state 6 " }, mDelegate.Starting("state "));
             Assert.NotNull(mSensor.GetIdentifier());
@@ -174,7 +172,7 @@ namespace libBTLESensor.Tests
         [Fact]
         public void OpenUsesTheV1DataCharacteristicWithoutV2()
         {
-            var sensor = Connect(DataCharV1);
+            var sensor = Connect(dataChar: DataCharV1);
             sensor.Notify(DataCharV1, 1, 0, 2, 0, 3, 0);
             Assert.Equal(new[] { "data 1 2 3" }, mDelegate.Starting("data "));
         }
