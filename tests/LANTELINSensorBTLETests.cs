@@ -19,6 +19,7 @@ namespace libBTLESensor.Tests
         private readonly List<string> mCalls = new List<string>();
 
         public bool Connect = true;
+        public Exception ConnectError;
 
         public string[] Calls
         {
@@ -26,7 +27,7 @@ namespace libBTLESensor.Tests
         }
 
         public void BTLESetDeviceInfo(int vendorId, int deviceId, int version) => Add($"info {vendorId} {deviceId} {version}");
-        public bool BTLEShouldConnect() => Connect;
+        public bool BTLEShouldConnect() => ConnectError == null ? Connect : throw ConnectError;
         public void BTLEData(int x, int y, int z) => Add($"data {x} {y} {z}");
         public void BTLEBatteryLevel(int level) => Add($"battery {level}");
         public void BTLESetState(int state, string msg) => Add($"state {state} {msg}");
@@ -110,6 +111,16 @@ namespace libBTLESensor.Tests
             PutInRange(name);
             mDelegate.Connect = shouldConnect;
             Open(false);
+            Assert.Equal(new[] { "state 5 " }, mDelegate.Starting("state "));
+        }
+
+        [Fact]
+        public void OpenLogsWhyFindingTheSensorFailed()
+        {
+            PutInRange("LANTELIN Sensor");
+            mDelegate.ConnectError = new InvalidOperationException("host not ready");
+            Open(false);
+            Assert.Contains("log host not ready", mDelegate.Calls);
             Assert.Equal(new[] { "state 5 " }, mDelegate.Starting("state "));
         }
 

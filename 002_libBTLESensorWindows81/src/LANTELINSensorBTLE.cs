@@ -43,7 +43,9 @@ namespace libBTLESensor.Windows81
         {
 		    try {
 				this.mCoordiService = await this.GetServiceAsync(LANTELIN_DATA_SERVICE);
-            } catch (Exception)  { /* ignore */ }
+            } catch (Exception excp) {
+                LogE(excp.Message);
+            }
         }
 
         private async Task OpenSensorAsync()
