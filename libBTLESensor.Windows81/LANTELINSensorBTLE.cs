@@ -11,9 +11,9 @@ namespace libBTLESensor.Windows81
 {
     public sealed class LANTELINSensorBTLE : LANTELINSensorBTLEBase
     {
-        private GattDeviceService mCoordiService = null;
+        private GattDeviceService mDataService = null;
         private GattDeviceService mBatteryService = null;
-        private GattCharacteristic mCoordiChar = null;
+        private GattCharacteristic mDataChar = null;
         private GattCharacteristic mBatteryChar = null;
 
 		public LANTELINSensorBTLE(IMFTSensorBTLEDelegate bleDelegate)
@@ -23,13 +23,13 @@ namespace libBTLESensor.Windows81
 
 		public override bool Open()
         {
-            if (mCoordiService != null) {
+            if (mDataService != null) {
                 return true;
             }
 
             LogD("opening sensor (V8.1)");
 			Task.Run(() => DiscoverDataService()).Wait();
-            bool ret = this.mCoordiService != null;
+            bool ret = this.mDataService != null;
             SetState(ret ? SENSOR_STATE_FOUND : SENSOR_STATE_NOT_FOUND);
 
             if (ret) {
@@ -42,7 +42,7 @@ namespace libBTLESensor.Windows81
         private async Task DiscoverDataService()
         {
 		    try {
-				this.mCoordiService = await this.GetServiceAsync(LANTELIN_DATA_SERVICE);
+				this.mDataService = await this.GetServiceAsync(LANTELIN_DATA_SERVICE);
             } catch (Exception excp) {
                 LogE(excp.Message);
             }
@@ -50,7 +50,7 @@ namespace libBTLESensor.Windows81
 
         private async Task OpenSensorAsync()
         {
-            if ((this.mCoordiService == null) || (this.mOpenTaskRunning == true)) {
+            if ((this.mDataService == null) || (this.mOpenTaskRunning == true)) {
                 return;
             }
             this.mOpenTaskRunning = true;
@@ -62,20 +62,20 @@ namespace libBTLESensor.Windows81
 
             LogD("discovered LANTELIN_DATA_SERVICE");
 
-            this.mCoordiChar = null;
+            this.mDataChar = null;
             this.mBatteryChar = null;
 			bool batteryNotifySet = false;
-			bool coordiNotifySet = false;
+			bool dataNotifySet = false;
 
 			while ((!isOpenSuccess) && (!this.mCloseRequested)) {
                 try {
-                    if (this.mCoordiChar == null) {
-                        this.mCoordiChar = GetCharacteristic(this.mCoordiService, LANTELIN_DATA_CHAR_V2);
-                        if (this.mCoordiChar == null) {
-                            this.mCoordiChar = GetCharacteristic(this.mCoordiService, LANTELIN_DATA_CHAR);
+                    if (this.mDataChar == null) {
+                        this.mDataChar = GetCharacteristic(this.mDataService, LANTELIN_DATA_CHAR_V2);
+                        if (this.mDataChar == null) {
+                            this.mDataChar = GetCharacteristic(this.mDataService, LANTELIN_DATA_CHAR);
                         }
 
-                        if (this.mCoordiChar != null) {
+                        if (this.mDataChar != null) {
                             LogD("discovered LANTELIN_DATA_CHAR");
                         } else {
                             throw new System.Exception("failed to discover LANTELIN_DATA_CHAR");
@@ -113,13 +113,13 @@ namespace libBTLESensor.Windows81
 
                     SetState(SENSOR_STATE_CONNECTED);
 
-					if (coordiNotifySet == false) {
+					if (dataNotifySet == false) {
 						LogD("notify on LANTELIN_DATA_CHAR");
-						mCoordiChar.ValueChanged += OnCoordinateChanged;
-						coordiNotifySet = true;
+						mDataChar.ValueChanged += OnDataChanged;
+						dataNotifySet = true;
                     }
 
-					status = await mCoordiChar.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
+					status = await mDataChar.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
                     if (status != GattCommunicationStatus.Success) {
                         throw new System.Exception("failed to enable notifications for LANTELIN_DATA_CHAR");
                     }
@@ -158,10 +158,10 @@ namespace libBTLESensor.Windows81
         {
             Task.Run(() =>
             {
-				this.mCoordiChar = null;
+				this.mDataChar = null;
 				this.mBatteryChar = null;
 
-                if ((this.mCoordiService == null) && (this.mBatteryService == null))
+                if ((this.mDataService == null) && (this.mBatteryService == null))
                     return;
 
 				if (this.mOpenTaskRunning == true) {
@@ -172,10 +172,10 @@ namespace libBTLESensor.Windows81
 
                 LogD("closing sensor");
                 try {
-                    if (this.mCoordiService != null) {
-                        this.mCoordiService.Dispose();
+                    if (this.mDataService != null) {
+                        this.mDataService.Dispose();
                     }
-                    this.mCoordiService = null;
+                    this.mDataService = null;
 
                     if (this.mBatteryService != null) {
                         this.mBatteryService.Dispose();
@@ -216,7 +216,7 @@ namespace libBTLESensor.Windows81
             return characteristicList[0];
         }
 
-        private void OnCoordinateChanged(GattCharacteristic sender, GattValueChangedEventArgs eventArgs)
+        private void OnDataChanged(GattCharacteristic sender, GattValueChangedEventArgs eventArgs)
         {
             IBuffer buffer = eventArgs?.CharacteristicValue;
             if (buffer != null) {
