@@ -78,7 +78,7 @@ namespace libBTLESensor.Windows81
                         if (this.mDataChar != null) {
                             LogD("discovered LANTELIN_DATA_CHAR");
                         } else {
-                            throw new System.Exception("failed to discover LANTELIN_DATA_CHAR");
+                            throw new Exception("failed to discover LANTELIN_DATA_CHAR");
                         }
                     }
 
@@ -87,7 +87,7 @@ namespace libBTLESensor.Windows81
                         if (this.mBatteryService != null) {
                             LogD("discovered BATTERY_SERVICE");
                         } else {
-                            throw new System.Exception("failed to discover BATTERY_SERVICE");
+                            throw new Exception("failed to discover BATTERY_SERVICE");
                         }
                     }
 
@@ -96,7 +96,7 @@ namespace libBTLESensor.Windows81
                         if (this.mBatteryChar != null) {
                             LogD("discovered BATTERY_LEVEL_CHAR");
                         } else {
-                            throw new System.Exception("failed to discover BATTERY_LEVEL_CHAR");
+                            throw new Exception("failed to discover BATTERY_LEVEL_CHAR");
                         }
                     }
 
@@ -108,7 +108,7 @@ namespace libBTLESensor.Windows81
 
 					GattCommunicationStatus status = await mBatteryChar.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
                     if (status != GattCommunicationStatus.Success) {
-                        throw new System.Exception("NOT_FOUND: " + status);
+                        throw new Exception("NOT_FOUND: " + status);
                     }
 
                     SetState(SENSOR_STATE_CONNECTED);
@@ -121,7 +121,7 @@ namespace libBTLESensor.Windows81
 
 					status = await mDataChar.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
                     if (status != GattCommunicationStatus.Success) {
-                        throw new System.Exception("failed to enable notifications for LANTELIN_DATA_CHAR");
+                        throw new Exception("failed to enable notifications for LANTELIN_DATA_CHAR");
                     }
 
 					var readValue = await mBatteryChar.ReadValueAsync();
@@ -221,7 +221,7 @@ namespace libBTLESensor.Windows81
             IBuffer buffer = eventArgs?.CharacteristicValue;
             if (buffer != null) {
                 try {
-                    var reader = Windows.Storage.Streams.DataReader.FromBuffer(buffer);
+                    var reader = DataReader.FromBuffer(buffer);
 					byte[] data = new byte[buffer.Length];
                     reader.ReadBytes(data);
                     SetBTLEData(data);
@@ -238,7 +238,7 @@ namespace libBTLESensor.Windows81
         {
             if (buffer != null) {
                 try {
-                    var reader = Windows.Storage.Streams.DataReader.FromBuffer(buffer);
+                    var reader = DataReader.FromBuffer(buffer);
 					byte[] data = new byte[buffer.Length];
                     reader.ReadBytes(data);
                     SetBatteryLevel(data);
