@@ -158,9 +158,7 @@ namespace libBTLESensor
             if (!mCloseRequested && buffer != null && buffer.Length > 0)
             {
                 // Only the first byte is used, and as a byte it is always 0 to 255.
-                byte level = buffer[0];
-
-                mDelegate.BTLEBatteryLevel(level);
+                mDelegate.BTLEBatteryLevel(buffer[0]);
             }
         }
 
@@ -219,7 +217,7 @@ namespace libBTLESensor
                 return -1;
             }
 
-            char c = name.ToCharArray()[pos];
+            char c = name[pos];
 
             int id = c - '0';
             if (id < 0)
